@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using PriraTor.Connectors.MFiles.Client.Forms;
 using PriraTor.Connectors.MFiles.Lib;
+using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Sdk.Client.Actions;
 

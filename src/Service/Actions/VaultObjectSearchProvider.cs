@@ -128,7 +128,7 @@ namespace PriraTor.Connectors.MFiles.Service.Actions
                             break;
 
                         case FilterOperators.EndsWith:
-                            search_request = new NameFilterCondition(SearchOperator.StartsWith, filter.Value);
+                            search_request = new NameFilterCondition(SearchOperator.EndsWith, filter.Value);
                             break;
 
                     }
