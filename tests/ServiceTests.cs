@@ -25,6 +25,25 @@ namespace MFiles.Tests
             return upload.UploadDocumentAsync(host.Context, host.ConnectionSettings, Auth, settings, Fields(definition, fields), document_path, null, new DocumentReferenceCollection(), None).Result;
         }
 
+        /// <summary>A customer with no file, and a Contact person sub object for each name.</summary>
+        private ActionResult UploadCustomer(DocumentReferenceCollection references, params string[] contact_names)
+        {
+            var host = Load("Service");
+            var upload = host.Action<IUpload>(out var settings);
+            var definition = new FieldSetDefinition("Upload");
+            upload.GetBuiltinUploadFieldsAsync(host.Context, host.ConnectionSettings, Auth, settings, definition, None).Wait();
+            var fields = Fields(definition, "Create Document=false", "Object Type=101 - Customer", "Class=3 - Customer", "Name or title=Initech");
+            foreach (var name in contact_names)
+            {
+                var sub_object = ((FieldSet)fields.FieldSets["Sub Objects"]).AddFromTemplate("Sub Object", "Contact " + name);
+                sub_object.SetField("Object Type", "102 - Contact person");
+                sub_object.SetField("Class", "4 - Contact person");
+                sub_object.SetField("Name or title", name);
+            }
+
+            return upload.UploadDocumentAsync(host.Context, host.ConnectionSettings, Auth, settings, fields, null, null, references, None).Result;
+        }
+
         [Fact]
         public void S1_CheckUserAuth_signs_in_to_the_vault()
         {
@@ -138,18 +157,8 @@ namespace MFiles.Tests
         [Fact]
         public void S5_Upload_links_sub_objects_to_their_owner()
         {
-            var host = Load("Service");
-            var upload = host.Action<IUpload>(out var settings);
-            var definition = new FieldSetDefinition("Upload");
-            upload.GetBuiltinUploadFieldsAsync(host.Context, host.ConnectionSettings, Auth, settings, definition, None).Wait();
-            var fields = Fields(definition, "Create Document=false", "Object Type=101 - Customer", "Class=3 - Customer", "Name or title=Initech");
-            var sub_object = ((FieldSet)fields.FieldSets["Sub Objects"]).AddFromTemplate("Sub Object", "Contact");
-            sub_object.SetField("Object Type", "102 - Contact person");
-            sub_object.SetField("Class", "4 - Contact person");
-            sub_object.SetField("Name or title", "Peter");
-
             var references = new DocumentReferenceCollection();
-            Assert.Equal(StatusCodes.Successful, upload.UploadDocumentAsync(host.Context, host.ConnectionSettings, Auth, settings, fields, null, null, references, None).Result.Status);
+            Assert.Equal(StatusCodes.Successful, UploadCustomer(references, "Peter").Status);
             Assert.Equal("ObjectId=3,ObjectTypeId=101,Version=1", string.Join(",", references.Select(r => r.Name + "=" + r.Value)));
             Assert.Empty(Object(101, 3).Latest.Files);
             Assert.Equal(3, Property(Object(102, 1).Latest, 1101));
@@ -158,23 +167,10 @@ namespace MFiles.Tests
         [Fact]
         public void S5_Upload_destroys_what_it_created_when_a_sub_object_fails()
         {
-            var host = Load("Service");
-            var upload = host.Action<IUpload>(out var settings);
-            var definition = new FieldSetDefinition("Upload");
-            upload.GetBuiltinUploadFieldsAsync(host.Context, host.ConnectionSettings, Auth, settings, definition, None).Wait();
-            var fields = Fields(definition, "Create Document=false", "Object Type=101 - Customer", "Class=3 - Customer", "Name or title=Initech");
-            foreach (var name in new[] { "Peter", "" })
-            {
-                var sub_object = ((FieldSet)fields.FieldSets["Sub Objects"]).AddFromTemplate("Sub Object", "Contact " + name);
-                sub_object.SetField("Object Type", "102 - Contact person");
-                sub_object.SetField("Class", "4 - Contact person");
-                sub_object.SetField("Name or title", name);
-            }
-
-            var result = upload.UploadDocumentAsync(host.Context, host.ConnectionSettings, Auth, settings, fields, null, null, new DocumentReferenceCollection(), None).Result;
+            var result = UploadCustomer(new DocumentReferenceCollection(), "Peter", "");
             Assert.Equal("Create sub object failed - Required property is missing: Name or title", result.Message);
             Assert.Null(Object(101, 3));
-            Assert.Empty(Server.Vault.Objects.Where(o => o.Type == 102));
+            Assert.DoesNotContain(Server.Vault.Objects, o => o.Type == 102);
         }
 
         [Theory]
