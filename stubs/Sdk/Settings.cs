@@ -45,17 +45,11 @@ namespace PriraTor.Connectors.Sdk.Core
 
         public string Name { get; set; }
 
-        public string Description { get; set; }
-
         public string Value { get; set; }
-
-        public string[] Values { get; set; }
 
         public string CheckedValue { get; set; }
 
         public string UncheckedValue { get; set; }
-
-        public bool Browsable { get; set; }
 
         public bool Visible { get; set; } = true;
 
@@ -79,17 +73,17 @@ namespace PriraTor.Connectors.Sdk.Core
 
         public void AddTextSetting(string id, string name, string description, TextBoxValidations validation = TextBoxValidations.None, string default_value = "")
         {
-            Add(new Setting { Id = id, Name = name, Description = description, Value = default_value });
+            Add(new Setting { Id = id, Name = name, Value = default_value });
         }
 
         public void AddPasswordSetting(string id, string name, string description)
         {
-            Add(new Setting { Id = id, Name = name, Description = description, Value = "" });
+            Add(new Setting { Id = id, Name = name, Value = "" });
         }
 
         public void AddListSetting(string id, string name, string description, string default_value, string[] values)
         {
-            Add(new Setting { Id = id, Name = name, Description = description, Value = default_value, Values = values });
+            Add(new Setting { Id = id, Name = name, Value = default_value });
         }
 
         public void AddListSetting(string id, string name, string description, ConnectorEditModes edit_mode, string default_value, string[] values)
@@ -99,12 +93,12 @@ namespace PriraTor.Connectors.Sdk.Core
 
         public void AddCheckBoxSetting(string id, string name, string description, string checked_value = "true", string unchecked_value = "false", bool default_checked = false)
         {
-            Add(new Setting { Id = id, Name = name, Description = description, CheckedValue = checked_value, UncheckedValue = unchecked_value, Value = default_checked ? checked_value : unchecked_value });
+            Add(new Setting { Id = id, Name = name, CheckedValue = checked_value, UncheckedValue = unchecked_value, Value = default_checked ? checked_value : unchecked_value });
         }
 
         public void AddBrowseSetting(string id, string name, string description, ConnectorBrowseButtons browse_button, ConnectorEditModes edit_mode, string default_value)
         {
-            Add(new Setting { Id = id, Name = name, Description = description, Value = default_value, Browsable = true });
+            Add(new Setting { Id = id, Name = name, Value = default_value });
         }
 
         /// <summary>
