@@ -203,9 +203,10 @@ namespace MFilesServer
             var properties = info.PropertyValues.ToList();
             var class_id = properties.FirstOrDefault(p => p.PropertyDef == 100)?.TypedValue?.Lookup?.Item;
             var object_class = Vault.Classes.FirstOrDefault(c => c.ID == class_id) ?? throw new HttpError(400, "Class not found: " + class_id);
-            foreach (var property in properties.Where(p => !Vault.Properties.Any(d => d.ID == p.PropertyDef)))
+            var unknown = properties.FirstOrDefault(p => !Vault.Properties.Any(d => d.ID == p.PropertyDef));
+            if (unknown != null)
             {
-                throw new HttpError(400, "Property definition not found: " + property.PropertyDef);
+                throw new HttpError(400, "Property definition not found: " + unknown.PropertyDef);
             }
 
             var files = (info.Files ?? new UploadInfo[0]).Select((upload, index) => new FileData
