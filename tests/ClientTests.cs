@@ -41,16 +41,20 @@ namespace MFiles.Tests
         {
             var host = Load("Client");
             var import = host.Action<IJobImportDocument>(out var settings);
-            var target = Path.GetDirectoryName(Temp("x", ""));
+            var target = Path.GetDirectoryName(Temp("Invoice 1001.txt", "An older and longer copy of the invoice that the import replaces\n"));
             var references = new DocumentReferenceCollection();
             string path = null;
+            // A check-out and check-in without changes: object version 2 keeps the file of version 1.
+            Assert.True(ClientHelper.ConnectToVault(new ConsoleContext(), new System.Uri(Server.ServiceUrl), MFAuthType.SpecificMFilesUser, "bob", "bob-pass", "Sample Vault", out var bob, out _));
+            bob.CheckOutLatest(0, 2);
+            bob.CheckInLatest(0, 2);
 
             var result = DialogDriver.Answering(form => DialogDriver.SearchAndPick(form, "invoice", 0),
                 () => import.ImportDocument(host.Context, host.ConnectionSettings, settings, new string[0], new string[0], target, out path, references));
 
             Assert.Equal(ActionResult.Success, result);
             Assert.Equal("Invoice 1001: 3 units, 150.00\n", File.ReadAllText(Path.Combine(target, "Invoice 1001.txt")));
-            Assert.Equal("ObjectId=2,Version=2,FileId=1,FileName=Invoice 1001.txt", string.Join(",", references.Select(r => r.Name + "=" + r.Value)));
+            Assert.Equal("ObjectId=2,Version=3,FileId=1,FileName=Invoice 1001.txt", string.Join(",", references.Select(r => r.Name + "=" + r.Value)));
             Assert.Equal("alice", Object(0, 2).CheckedOutTo);
         }
 

@@ -147,11 +147,11 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S5_Upload_keeps_an_unparseable_float_without_a_value()
+        public void S5_Upload_leaves_out_an_unparseable_float()
         {
             var host = Load("Service");
             Assert.Equal(StatusCodes.Successful, Upload(host, null, "Create Document=false", "Class=2 - Report", "Name or title=Draft", "Document date=2024-01-01", "Amount=abc").Status);
-            Assert.Null(Object(0, 4).Latest.Properties.Single(p => p.PropertyDef == 1003).TypedValue);
+            Assert.DoesNotContain(Object(0, 4).Latest.Properties, p => p.PropertyDef == 1003);
         }
 
         [Fact]
@@ -201,6 +201,9 @@ namespace MFiles.Tests
             Assert.Null(obj.CheckedOutTo);
             Assert.Equal("2:Invoice 1001.txt:revised", $"{obj.Latest.Version}:{obj.Latest.Files[0].Name}.{obj.Latest.Files[0].Extension}:{Encoding.UTF8.GetString(obj.Latest.Files[0].Content)}");
             Assert.StartsWith("Invoice 1001", Encoding.UTF8.GetString(obj.Versions[0].Files[0].Content));
+
+            Assert.StartsWith("Upload file error - ", Upload(Load("Service"), Temp("new", "no extension"), "Parent Document=2").Message);
+            Assert.Null(obj.CheckedOutTo);
         }
 
         [Fact]

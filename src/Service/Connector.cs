@@ -233,7 +233,7 @@ namespace PriraTor.Connectors.MFiles.Service
 
         public bool Unload(IContext context)
         {
-            return false;
+            return true;
         }
     }
 }

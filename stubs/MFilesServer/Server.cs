@@ -233,7 +233,7 @@ namespace MFilesServer
         /// <summary>2 checks out (making the next version), 0 checks in (keeping it).</summary>
         private ObjectVersion SetCheckOut(ObjectData obj, string version, int status, UserData caller)
         {
-            Version(obj, version);
+            var target = Version(obj, version);
             if (obj.CheckedOutTo != null && obj.CheckedOutTo != caller.Name)
             {
                 throw new HttpError(409, "The object is checked out to another user");
@@ -243,6 +243,11 @@ namespace MFilesServer
             {
                 if (obj.CheckedOutTo == null)
                 {
+                    if (target != obj.Latest)
+                    {
+                        throw new HttpError(409, "Only the latest version can be checked out");
+                    }
+
                     obj.Versions.Add(obj.Latest.Next());
                     obj.CheckedOutTo = caller.Name;
                 }

@@ -81,7 +81,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
 
                         string version;
 
-                        using (FileStream document_file = new FileStream(returned_document_path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.None))
+                        using (FileStream document_file = new FileStream(returned_document_path, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 4096, FileOptions.None))
                         {
                             try
                             {
@@ -194,7 +194,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
 
             public int FileId => _objectFile.ID;
 
-            public int Version => _objectFile.Version;
+            public int Version => _objectVersion.ObjVer.Version;
 
             /// <summary>
             /// The display name comes from the class whose ID matches the object's class.

@@ -414,8 +414,8 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
 
                                     case MFDataType.Floating:
                                         {
-                                            // A value that fails to parse is logged, but the
-                                            // property is still added below with no TypedValue
+                                            // A value that fails to parse is logged, and the
+                                            // property is left out below with no TypedValue
                                             // set.
                                             if (double.TryParse(value, out var float_value))
                                             {
@@ -510,7 +510,10 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
                                         break;
                                 }
 
-                                property_values.Add(custom_prop);
+                                if (custom_prop.TypedValue != null)
+                                {
+                                    property_values.Add(custom_prop);
+                                }
                                 field_added = true;
                                 break;
                             }
@@ -771,6 +774,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
             }
 
             ObjectVersion obj;
+            var checked_out_here = false;
 
             try
             {
@@ -797,6 +801,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
                     // calls use the returned object, and check-in only makes sense on a
                     // checked-out version.
                     obj = client.CheckOutLatest(object_type_id, object_id);
+                    checked_out_here = true;
                     context.LogDebugMessage(LogLevel.Info, string.Format("Version = {0}", obj.ObjVer.Version));
                 }
             }
@@ -840,11 +845,15 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
             }
             catch (Exception ex)
             {
-                // A failed upload returns here without checking the document back in, so it stays
-                // checked out to this user. The next run then takes the branch above and reuses
-                // that check-out instead of failing.
+                // A failed upload checks the document back in when this run checked it out, so it
+                // stays locked for no one. A check-out the user already held stays as it was.
                 context.LogException(LogLevel.Error, ex);
                 context.LogUserErrorMessage("Upload file error - " + ex.Message);
+                if (checked_out_here)
+                {
+                    client.CheckInLatest(object_type_id, object_id);
+                }
+
                 return ActionResult.Error;
             }
 

@@ -270,8 +270,8 @@ namespace PriraTor.Connectors.MFiles.Service.Actions
                                 property_value.TypedValue = new TypedValue() { DataType = MFDataType.Boolean, Value = boolean_value };
                                 break;
                             case MFDataType.Floating:
-                                // An unparseable float still adds the property, and its TypedValue
-                                // stays unset after only a warning. double.TryParse uses the
+                                // An unparseable float leaves TypedValue unset after only a
+                                // warning, so the property is not added. double.TryParse uses the
                                 // current culture, so "1,5" and "1.5" parse differently depending
                                 // on locale.
                                 if (double.TryParse(propvalue, out double double_value))
@@ -318,7 +318,8 @@ namespace PriraTor.Connectors.MFiles.Service.Actions
                                 break;
                         }
 
-                        property_value_list.Add(property_value);
+                        if (property_value.TypedValue != null)
+                            property_value_list.Add(property_value);
                         found = true;
                         break;
                     }
@@ -552,6 +553,7 @@ namespace PriraTor.Connectors.MFiles.Service.Actions
 
             // Find latest version
             ObjectVersion object_version;
+            bool checked_out_here = false;
             try
             {
                 object_version = client.GetLatestVersion(object_type_id, document_id);
@@ -573,6 +575,7 @@ namespace PriraTor.Connectors.MFiles.Service.Actions
                     // CheckOutLatest returns the checked-out version. It replaces object_version
                     // so the Files and Title used below come from the checked-out copy.
                     object_version = client.CheckOutLatest(object_type_id, document_id);
+                    checked_out_here = true;
                     context.LogDebugMessage(LogLevel.Debug, $"Version = {object_version.ObjVer.Version}");
                 }
             }
@@ -615,6 +618,10 @@ namespace PriraTor.Connectors.MFiles.Service.Actions
             catch (Exception ex)
             {
                 context.LogException(LogLevel.Error, ex);
+                // A check-out made above is checked back in, so a failed upload leaves no lock.
+                // A check-out the caller already held stays as it was.
+                if (checked_out_here)
+                    client.CheckInLatest(object_type_id, document_id);
                 return new ActionResult(StatusCodes.InternalError, "Upload file error - " + ex.Message);
             }
 
@@ -623,7 +630,7 @@ namespace PriraTor.Connectors.MFiles.Service.Actions
             {
                 // The check-in must come after every file change, because the new version only
                 // takes effect once the object is checked back in. If the upload step above fails,
-                // the method returns early and leaves the document checked out.
+                // the method returns early, after checking in only a check-out it made itself.
                 object_version = client.CheckInLatest(object_type_id, document_id);
                 context.LogDebugMessage(LogLevel.Debug, $"Version = {object_version.ObjVer.Version}");
             }
