@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Host;
-using PriraTor.Connectors.MFiles.Lib;
 using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.Client;
 using PriraTor.Connectors.Sdk.Client.Actions;
@@ -45,7 +44,7 @@ namespace MFiles.Tests
             var references = new DocumentReferenceCollection();
             string path = null;
             // A check-out and check-in without changes: object version 2 keeps the file of version 1.
-            Assert.True(ClientHelper.ConnectToVault(new ConsoleContext(), new System.Uri(Server.ServiceUrl), MFAuthType.SpecificMFilesUser, "bob", "bob-pass", "Sample Vault", out var bob, out _));
+            var bob = SignIn("bob", "bob-pass");
             bob.CheckOutLatest(0, 2);
             bob.CheckInLatest(0, 2);
 
@@ -167,7 +166,7 @@ namespace MFiles.Tests
         [Fact]
         public void C8_Upload_revision_refuses_another_users_check_out_then_revises()
         {
-            Assert.True(ClientHelper.ConnectToVault(new ConsoleContext(), new System.Uri(Server.ServiceUrl), MFAuthType.SpecificMFilesUser, "bob", "bob-pass", "Sample Vault", out var bob, out _));
+            var bob = SignIn("bob", "bob-pass");
             bob.CheckOutLatest(0, 3);
             var host = Load("Client");
             Assert.Equal(ActionResult.Error, Upload(host, Temp("a.txt", "a"), "Parent Document=3"));

@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using PriraTor.Connectors.MFiles.Lib;
 using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.Service;
 using PriraTor.Connectors.Sdk.Service.Actions;
@@ -228,8 +227,7 @@ namespace MFiles.Tests
 
         private void CheckOut(string user, string password, int document_id)
         {
-            Assert.True(ClientHelper.ConnectToVault(new ConsoleContext(), new System.Uri(Server.ServiceUrl), MFAuthType.SpecificMFilesUser, user, password, "Sample Vault", out var client, out _));
-            client.CheckOutLatest(0, document_id);
+            SignIn(user, password).CheckOutLatest(0, document_id);
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using Host;
 using MFilesServer;
+using PriraTor.Connectors.MFiles.Lib;
 using PriraTor.Connectors.Sdk.Core;
 using Xunit;
 
@@ -41,6 +42,13 @@ namespace MFiles.Tests
             ConnectorHost.Apply(host.ConnectionSettings, new[] { "ServiceUrl=" + Server.ServiceUrl, "AuthenticationType=Credentials", "Username=alice", "Password=alice-pass", "VaultName=Sample Vault" }
                 .Concat(settings).Select(s => s.Split(new[] { '=' }, 2)).GroupBy(s => s[0]).ToDictionary(g => g.Key, g => g.Last()[1]));
             return host;
+        }
+
+        /// <summary>A vault client of its own, signed in as this user.</summary>
+        protected ClientWrapper SignIn(string user, string password)
+        {
+            Assert.True(ClientHelper.ConnectToVault(new ConsoleContext(), new Uri(Server.ServiceUrl), MFAuthType.SpecificMFilesUser, user, password, "Sample Vault", out var client, out _));
+            return client;
         }
 
         protected ObjectData Object(int type, int id) => Server.Vault.Objects.SingleOrDefault(o => o.Type == type && o.ID == id);
