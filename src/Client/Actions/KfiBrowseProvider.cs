@@ -209,7 +209,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
                     {
                         // This list is handed to the search form as its rows, and its Name and ID
                         // columns are bound by the column definitions below.
-                        var lookableObjects = client.GetValueListItems(object_id, 1000).ToList();
+                        var lookable_objects = client.GetValueListItems(object_id, 1000).ToList();
 
                         var columns = new List<Search_Form.ColumnBinding> {
                              new Search_Form.ColumnBinding("Name", "Name"),
@@ -217,7 +217,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
                         };
 
                         if (search_form.ShowDialog(context, kfi_field_settings[SEARCH_FORM_POSITION], $"Search for {object_name}",
-                            columns, lookableObjects, context.OwnerWindow, out var selected_lookup) == DialogResult.OK)
+                            columns, lookable_objects, context.OwnerWindow, out var selected_lookup) == DialogResult.OK)
                         {
                             // Exactly one display/hidden pair is returned, so the two lists stay
                             // index-aligned.

@@ -209,7 +209,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
 
                 var object_class = client.GetObjectClassById(class_id);
 
-                var defintions = client.GetPropertyDefinitions();
+                var definitions = client.GetPropertyDefinitions();
 
                 context.LogDebugMessage(LogLevel.Info, "Enumerating class associated properties");
 
@@ -218,7 +218,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
                 // required.
                 foreach (var associated_property_def in object_class.AssociatedPropertyDefs)
                 {
-                    var def = defintions.FirstOrDefault(p => p.ID == associated_property_def.PropertyDef);
+                    var def = definitions.FirstOrDefault(p => p.ID == associated_property_def.PropertyDef);
 
                     if (def == null)
                     {
@@ -589,21 +589,21 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
                     // Look for owner property -- property that links this object to its parent
                     //
 
-                    var owner_property_def = types.FirstOrDefault(type => type.ID == parent.ObjVer.Type);
+                    var parent_object_type = types.FirstOrDefault(type => type.ID == parent.ObjVer.Type);
 
-                    if (owner_property_def == null)
+                    if (parent_object_type == null)
                     {
                         context.LogDebugMessage(LogLevel.Warning, string.Format("Could not find parent object type: ObjectTypeId={0}, FieldSetName='{1}'", parent.ObjVer.Type, field_set.Name));
                         context.LogUserErrorMessage(string.Format("Could not find parent object type: ObjectTypeId={0}, FieldSetName='{1}'", parent.ObjVer.Type, field_set.Name));
                         return false;
                     }
 
-                    if (owner_property_def.OwnerPropertyDef > 0)
+                    if (parent_object_type.OwnerPropertyDef > 0)
                     {
-                        context.LogDebugMessage(LogLevel.Info, string.Format("Linking sub object to parent: OwnerPropertyDef={0}, Value={1}", owner_property_def.OwnerPropertyDef, parent.ObjVer.ID));
+                        context.LogDebugMessage(LogLevel.Info, string.Format("Linking sub object to parent: OwnerPropertyDef={0}, Value={1}", parent_object_type.OwnerPropertyDef, parent.ObjVer.ID));
 
                         var owner_prop = new PropertyValue();
-                        owner_prop.PropertyDef = owner_property_def.OwnerPropertyDef;
+                        owner_prop.PropertyDef = parent_object_type.OwnerPropertyDef;
                         owner_prop.TypedValue = new TypedValue()
                         {
                             DataType = MFDataType.Lookup,                       // Data type = Lookup
@@ -699,8 +699,8 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
                 // The stream is closed before CreateObject runs.
                 using (var file = System.IO.File.OpenRead(document_path))
                 {
-                    var uploadInfo = client.UploadTemporaryFile(file);
-                    object_creation_info.Files = new UploadInfo[] { uploadInfo };
+                    var upload_info = client.UploadTemporaryFile(file);
+                    object_creation_info.Files = new UploadInfo[] { upload_info };
                 }
             }
 
@@ -888,11 +888,11 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
             // yields 0 and a bare "12" yields 12. Null, empty, or a non-numeric prefix such as
             // "Document - 0" returns false with id set to 0. The limit of 2 keeps any " - " inside
             // the name from splitting the prefix further.
-            var tmp = descriptor?.Split(new string[] { " - " }, 2, StringSplitOptions.None).FirstOrDefault();
+            var id_string = descriptor?.Split(new string[] { " - " }, 2, StringSplitOptions.None).FirstOrDefault();
 
-            if (!string.IsNullOrEmpty(tmp))
+            if (!string.IsNullOrEmpty(id_string))
             {
-                if (int.TryParse(tmp, out id))
+                if (int.TryParse(id_string, out id))
                 {
                     return true;
                 }
