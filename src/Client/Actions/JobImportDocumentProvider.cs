@@ -71,7 +71,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
 
                     ObjectFileItem selected;
 
-                    if (form.ShowDialog(context, null, "Find Document to Import", column_bindings, search_delegate, context.OwnerWindow, false, out selected) == System.Windows.Forms.DialogResult.OK)
+                    if (form.ShowDialog(context, null, "Find Document to Import", column_bindings, search_delegate, context.OwnerWindow, false, out selected) == DialogResult.OK)
                     {
                         context.LogDebugMessage(LogLevel.Trace, string.Format("User selected file: ObjectId={0} FileId={1} Version={2} FileName={3}", selected.ObjectId, selected.FileId, selected.Version, selected.FileName));
 
@@ -168,7 +168,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
                 // Each file of each matching document becomes its own row, so a document with
                 // several files shows several rows and a document with no files shows none. All
                 // rows share the class list fetched once for this search.
-                return client.GetObjects(DOCUMENT_OBJECT_TYPE_ID, quick_search_condition).Cast<ObjectVersion>().SelectMany(version => version.Files.Cast<ObjectFile>().Select(file => new ObjectFileItem(version, file, classes))).Cast<object>().ToList();
+                return client.GetObjects(DOCUMENT_OBJECT_TYPE_ID, quick_search_condition).SelectMany(version => version.Files.Select(file => new ObjectFileItem(version, file, classes))).Cast<object>().ToList();
             }
             catch (Exception ex)
             {

@@ -203,8 +203,6 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
 
                     context.LogDebugMessage(LogLevel.Information, $"Getting object value list: Id={object_id}");
 
-                    var object_values = client.GetValueListItems(object_id, 1000);
-
                     using (var search_form = new Search_Form())
                     {
                         // This list is handed to the search form as its rows, and its Name and ID

@@ -337,7 +337,7 @@ namespace PriraTor.Connectors.MFiles.Client.Actions
                 DataType = MFDataType.Lookup,                       // Data type = Lookup
                 Lookup = new Lookup()
                 {
-                    Item = Convert.ToInt32(class_id),
+                    Item = class_id,
                     Version = -1
                 }
             };

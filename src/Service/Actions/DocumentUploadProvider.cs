@@ -220,7 +220,7 @@ namespace PriraTor.Connectors.MFiles.Service.Actions
             // sub-objects, has its class set from class_id.
             var class_property_value = new PropertyValue();
             class_property_value.PropertyDef = 100;
-            class_property_value.TypedValue = new TypedValue() { DataType = MFDataType.Lookup, Lookup = new Lookup() { Item = Convert.ToInt32(class_id), Version = -1 } };
+            class_property_value.TypedValue = new TypedValue() { DataType = MFDataType.Lookup, Lookup = new Lookup() { Item = class_id, Version = -1 } };
             property_value_list.Add(class_property_value);
 
             // The single-file flag is only added when it is true, so a false value leaves it to
@@ -596,7 +596,7 @@ namespace PriraTor.Connectors.MFiles.Service.Actions
                 using (FileStream fs = File.OpenRead(document_path))
                 {
                     // If the file type hasn't changed, pass only the raw data for upload
-                    string new_file_type = System.IO.Path.GetExtension(document_path).Substring(1);
+                    string new_file_type = Path.GetExtension(document_path).Substring(1);
                     // Matching extensions means the existing file can simply have its bytes
                     // replaced in place. The comparison ignores case, so "PDF" and "pdf" count as
                     // the same type.
