@@ -23,7 +23,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void C1_CreateClient_signs_in_and_shows_a_bad_setting_to_the_user()
+        public void CreateClient_signs_in_and_shows_a_bad_setting_to_the_user()
         {
             var host = Load("Client");
             var create_client = host.Connector.GetType().GetMethod("CreateClient");
@@ -36,7 +36,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void C2_Import_downloads_the_chosen_document_and_checks_it_out()
+        public void Import_downloads_the_chosen_document_and_checks_it_out()
         {
             var host = Load("Client");
             var import = host.Action<IJobImportDocument>(out var settings);
@@ -58,7 +58,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void C2_Import_without_check_out_or_choice()
+        public void Import_without_check_out_or_choice()
         {
             var host = Load("Client");
             var import = host.Action<IJobImportDocument>(out var settings);
@@ -76,7 +76,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void C3_Kfi_browse_setting_chooses_an_object_type()
+        public void Kfi_browse_setting_chooses_an_object_type()
         {
             var host = Load("Client");
             host.Action<IKfiBrowse>(out var settings);
@@ -88,7 +88,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void C4_Kfi_values_show_names_and_hide_ids()
+        public void Kfi_values_show_names_and_hide_ids()
         {
             var host = Load("Client");
             var kfi = host.Action<IKfiBrowse>(out var settings);
@@ -110,7 +110,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void C5_Kfi_browse_dialog_hands_back_the_chosen_item_and_keeps_its_position()
+        public void Kfi_browse_dialog_hands_back_the_chosen_item_and_keeps_its_position()
         {
             var host = Load("Client");
             var kfi = host.Action<IKfiBrowse>(out var settings);
@@ -132,7 +132,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void C6_Upload_fields_and_static_field_browsing()
+        public void Upload_fields_and_static_field_browsing()
         {
             var host = Load("Client");
             var upload = host.Action<IUploadDocument>(out var settings);
@@ -154,7 +154,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void C7_Upload_creates_a_document()
+        public void Upload_creates_a_document()
         {
             var result = Upload(Load("Client"), Temp("notes.txt", "client notes"), "Name or title=Notes", "Class=2 - Report", "Document date=2024-03-05", "Regions=2||4");
 
@@ -164,7 +164,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void C8_Upload_revision_refuses_another_users_check_out_then_revises()
+        public void Upload_revision_refuses_another_users_check_out_then_revises()
         {
             var bob = SignIn("bob", "bob-pass");
             bob.CheckOutLatest(0, 3);

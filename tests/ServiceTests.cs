@@ -44,7 +44,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S1_CheckUserAuth_signs_in_to_the_vault()
+        public void CheckUserAuth_signs_in_to_the_vault()
         {
             var host = Load("Service");
             var result = ((IConnector)host.Connector).CheckUserAuth(host.Context, host.ConnectionSettings, Auth);
@@ -77,7 +77,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S2_Lookup_lists_the_objects_of_the_type_up_to_Max_Results()
+        public void Lookup_lists_the_objects_of_the_type_up_to_Max_Results()
         {
             var host = Load("Service");
             var lookup = host.Action<ILookup>(out var settings);
@@ -96,7 +96,7 @@ namespace MFiles.Tests
         [InlineData(FilterOperators.StartsWith, "Serv", "Service")]
         [InlineData(FilterOperators.EndsWith, "ICE", "Service,Back Office")]
         [InlineData(FilterOperators.EndsWith, "Serv", "")]
-        public void S3_Search_filters_names_by_the_first_filter(FilterOperators? filter_operator, string text, string names)
+        public void Search_filters_names_by_the_first_filter(FilterOperators? filter_operator, string text, string names)
         {
             var host = Load("Service");
             var search = host.Action<ISearch>(out var settings);
@@ -113,7 +113,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S4_Upload_fields_offer_the_class_properties_typed_and_required()
+        public void Upload_fields_offer_the_class_properties_typed_and_required()
         {
             var host = Load("Service");
             var upload = host.Action<IUpload>(out var settings);
@@ -129,7 +129,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S5_Upload_creates_a_document_with_its_properties_and_file()
+        public void Upload_creates_a_document_with_its_properties_and_file()
         {
             var host = Load("Service");
             var result = Upload(host, Temp("Q3.txt", "third quarter"), "Class=2 - Report", "Name or title=Q3 report", "Page count=12", "Amount=2.5",
@@ -146,7 +146,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S5_Upload_leaves_out_an_unparseable_float()
+        public void Upload_leaves_out_an_unparseable_float()
         {
             var host = Load("Service");
             Assert.Equal(StatusCodes.Successful, Upload(host, null, "Create Document=false", "Class=2 - Report", "Name or title=Draft", "Document date=2024-01-01", "Amount=abc").Status);
@@ -154,7 +154,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S5_Upload_links_sub_objects_to_their_owner()
+        public void Upload_links_sub_objects_to_their_owner()
         {
             var references = new DocumentReferenceCollection();
             Assert.Equal(StatusCodes.Successful, UploadCustomer(references, "Peter").Status);
@@ -164,7 +164,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S5_Upload_destroys_what_it_created_when_a_sub_object_fails()
+        public void Upload_destroys_what_it_created_when_a_sub_object_fails()
         {
             var result = UploadCustomer(new DocumentReferenceCollection(), "Peter", "");
             Assert.Equal("Create sub object failed - Required property is missing: Name or title", result.Message);
@@ -191,7 +191,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S6_Upload_revision_replaces_the_content_and_checks_in()
+        public void Upload_revision_replaces_the_content_and_checks_in()
         {
             var result = Upload(Load("Service"), Temp("new.TXT", "revised"), "Parent Document=2");
 
@@ -206,7 +206,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S6_Upload_revision_with_a_new_extension_swaps_the_file()
+        public void Upload_revision_with_a_new_extension_swaps_the_file()
         {
             Assert.Equal(StatusCodes.Successful, Upload(Load("Service"), Temp("new.md", "# revised"), "Parent Document=2").Status);
             var file = Object(0, 2).Latest.Files.Single();
@@ -214,7 +214,7 @@ namespace MFiles.Tests
         }
 
         [Fact]
-        public void S6_Upload_revision_refuses_another_users_check_out_and_reuses_the_callers()
+        public void Upload_revision_refuses_another_users_check_out_and_reuses_the_callers()
         {
             CheckOut("bob", "bob-pass", 3);
             Assert.Equal("Parent document is checked out to another user", Upload(Load("Service"), Temp("a.txt", "a"), "Parent Document=3").Message);
