@@ -186,9 +186,6 @@ namespace PriraTor.Connectors.Sdk.Service.Actions.Search
 }
 
 namespace PriraTor.Connectors.Sdk.Service.Actions.Upload
-{}
-
-namespace PriraTor.Connectors.Sdk.Service.Actions.Upload
 {
     public enum ValueRequiredTypes { Optional, Required, HasValue }
 }
